@@ -197,7 +197,7 @@ namespace PleaseTheMoon
         private void PatchAllMethodsOnType(Type targetType)
         {
             var prefix = new HarmonyMethod(typeof(ExtractionPatches), nameof(ExtractionPatches.Prefix));
-            var postfix = new HarmonyMethod(typeof(ExtractionPatches), nameof(ExtractionPatches.Postfix));
+            var finalizer = new HarmonyMethod(typeof(ExtractionPatches), nameof(ExtractionPatches.Finalizer));
 
             foreach (var method in AccessTools.GetDeclaredMethods(targetType))
             {
@@ -207,7 +207,7 @@ namespace PleaseTheMoon
 
                 try
                 {
-                    harmony.Patch(method, prefix: prefix, postfix: postfix);
+                    harmony.Patch(method, prefix: prefix, finalizer: finalizer);
                 }
                 catch (Exception ex)
                 {

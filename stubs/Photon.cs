@@ -17,16 +17,14 @@ namespace Photon.Pun
 
         public static void RemoveCallbackTarget(object target) => callbackTargets.Remove(target);
 
-        public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
+        public static void RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             if (raiseEventOptions.CachingOption == EventCaching.RemoveFromRoomCache)
                 RoomCache.RemoveAll(cached => cached.Code == eventCode);
             else if (raiseEventOptions.CachingOption == EventCaching.AddToRoomCache)
                 RoomCache.Add(new EventData { Code = eventCode, CustomData = eventContent });
-            return true;
         }
 
-        /// <summary>An event from the network reaches the callback targets.</summary>
         public static void Receive(byte eventCode, object eventContent)
         {
             foreach (var target in callbackTargets.OfType<IOnEventCallback>().ToList())

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using Photon.Pun;
 using PleaseTheMoon;
 using UnityEngine;
@@ -56,7 +57,14 @@ public class PluginTests : IDisposable
         SemiFunc.halloween = true;
         Assert.False(LoadScene("Lobby", isLevel: false));
         Assert.True(SemiFunc.GameEventIsHalloween());
+        var harmony = new Harmony("throw");
+        harmony.Patch(typeof(SemiFunc).GetMethod("GameEventIsHalloween"), new HarmonyMethod(Throw));
+        Assert.Throws<Exception>(new ExtractionPoint().Start);
+        harmony.UnpatchAll("throw");
+        Assert.True(SemiFunc.GameEventIsHalloween());
     }
+
+    private static void Throw() => throw new Exception();
 
     [Fact]
     public void Level_RereadsTheConfigFile_SingleplayerSendsNothing()

@@ -9,7 +9,7 @@ namespace PleaseTheMoon.Patches
     public static class ExtractionPatches
     {
         /// <summary>
-        /// Static methods have a null instance and are not counted. Postfix checks the same
+        /// Static methods have a null instance and are not counted. Finalizer checks the same
         /// condition, so Enter and Exit stay paired.
         /// </summary>
         public static void Prefix(object __instance)
@@ -19,7 +19,7 @@ namespace PleaseTheMoon.Patches
                 PleaseTheMoonPlugin.TrackedExecutionContext.Enter();
         }
 
-        public static void Postfix(object __instance)
+        public static void Finalizer(object __instance)
         {
             if (__instance != null)
                 PleaseTheMoonPlugin.TrackedExecutionContext.Exit();
