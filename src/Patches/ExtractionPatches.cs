@@ -1,5 +1,4 @@
 using HarmonyLib;
-using PleaseTheMoon;
 
 namespace PleaseTheMoon.Patches
 {
